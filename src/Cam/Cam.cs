@@ -383,3 +383,22 @@ internal static class Jpeg
 		return stream.ToArray();
 	}
 }
+
+/// <summary>
+/// One format a camera offers. Index is the device's own number for it and is left out of
+/// equality, so a format the device lists twice counts once.
+/// </summary>
+public sealed record Mode(int Index, Guid Subtype, int Width, int Height, double Fps)
+{
+	public bool Mjpeg => Subtype == Camera.Mjpg;
+
+	public bool Equals(Mode? other) => other is not null
+		&& (Subtype, Width, Height, Fps) == (other.Subtype, other.Width, other.Height, other.Fps);
+
+	public override int GetHashCode() => (Subtype, Width, Height, Fps).GetHashCode();
+
+	public override string ToString() => $"{Width}x{Height} {Camera.FourCC(Subtype)} {Fps:0.##} fps";
+}
+
+/// One JPEG frame stamped with its arrival in Stopwatch ticks.
+public sealed record Frame(long Ticks, byte[] Jpeg);

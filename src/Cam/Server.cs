@@ -5,6 +5,9 @@ using System.Text;
 using System.Text.Json;
 namespace RangeRat.Cam;
 
+/// The messages the cam itself sends, by their wire type.
+public enum Msg : byte { Clip = Server.ClipMessage, Preview = Server.LiveFrame }
+
 /// The camera PC's end of the cable (doc/PROTOCOL.md): listen on the given port, lock to the
 /// latest paired connection, speak the protocol. Own vocabulary on purpose - not the game's.
 public sealed class Server : IDisposable
