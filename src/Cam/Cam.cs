@@ -127,12 +127,12 @@ public sealed class Camera : IDisposable
 	{
 		if (modes.Count == 0) throw new InvalidOperationException("the camera offers no video formats");
 		// Formats that fit inside the requested size come first, then the closest pixel count.
-		// Rates are capped at fps + 0.5, so with a request of 60, both 60 and 120 score 60.5 and
-		// tie, while 59.94 loses to them. MJPEG breaks any remaining tie.
+		// Rates are capped at fps, so with a request of 60, both 60 and 120 score 60 and tie,
+		// while 59.94 loses to them. MJPEG breaks any remaining tie.
 		return modes
 			.OrderBy(m => m.Width <= width && m.Height <= height ? 0 : 1)
 			.ThenBy(m => Math.Abs(m.Width * m.Height - width * height))
-			.ThenByDescending(m => Math.Min(m.Fps, fps + 0.5))
+			.ThenByDescending(m => Math.Min(m.Fps, fps))
 			.ThenByDescending(m => m.Mjpeg)
 			.First();
 	}
