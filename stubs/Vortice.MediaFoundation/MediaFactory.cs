@@ -189,8 +189,10 @@ public sealed class IMFSourceReader(IMFMediaSource source) : IDisposable
 		return new IMFSample(Picture((int)width, (int)height, _number++, subtype));
 	}
 
-	/// A ball crossing the picture and the frame's number, so each frame differs from the last.
-	private byte[] Picture(int width, int height, long number, Guid subtype)
+	/// A ball crossing the picture and a bar as long as the frame's number, so each frame differs
+	/// from the last. No text: libgdiplus draws text safely on one thread only, and the cam's test
+	/// camera draws its own.
+	private static byte[] Picture(int width, int height, long number, Guid subtype)
 	{
 		using var bitmap = new Bitmap(width, height, PixelFormat.Format32bppRgb);
 		using (var graphics = Graphics.FromImage(bitmap))
@@ -198,7 +200,7 @@ public sealed class IMFSourceReader(IMFMediaSource source) : IDisposable
 			graphics.Clear(Color.FromArgb(30, 40, 60));
 			float x = number * 8 % (width + 80) - 40;
 			graphics.FillEllipse(Brushes.Gold, x, height / 2f - 40, 80, 80);
-			graphics.DrawString($"{source.Device.FriendlyName}  frame {number}", SystemFonts.DefaultFont, Brushes.White, 10, 10);
+			graphics.FillRectangle(Brushes.White, 0, 0, number % width, 6);
 		}
 		if (subtype == MediaFactory.Mjpg)
 		{
