@@ -10,7 +10,7 @@ namespace RangeRat.Ui;
 /// </summary>
 public sealed class StatusWindow : Form
 {
-    private readonly Panel _bar = new() { Dock = DockStyle.Left, Width = 10 };
+    private readonly Panel _bar = new() { Dock = DockStyle.Fill };
     private readonly Label _mainTitle = NewLabel(12, FontStyle.Bold);
     private readonly Label _mainDetail = NewLabel(9, FontStyle.Regular);
     private readonly Label _link = NewLabel(9, FontStyle.Bold);
@@ -32,14 +32,14 @@ public sealed class StatusWindow : Form
         ClientSize = new Size(640, 560);
         MinimumSize = new Size(480, 420);
         _hint.BackColor = Color.LightYellow;
-        _numberLabels.AutoSize = _numberValues.AutoSize = true;
 
-        var main = new Panel { Dock = DockStyle.Top, Height = 76, Padding = new Padding(0, 4, 0, 4) };
-        var words = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 2, ColumnCount = 1, Padding = new Padding(8, 0, 0, 0) };
-        words.Controls.Add(_mainTitle);
-        words.Controls.Add(_mainDetail);
-        main.Controls.Add(words);
-        main.Controls.Add(_bar);
+        // The level's colour as a bar beside the main title and its detail.
+        var main = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2 };
+        main.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 14));
+        main.Controls.Add(_bar, 0, 0);
+        main.SetRowSpan(_bar, 2);
+        main.Controls.Add(_mainTitle, 1, 0);
+        main.Controls.Add(_mainDetail, 1, 1);
 
         var numbers = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
         numbers.Controls.Add(_numberLabels);
@@ -65,7 +65,7 @@ public sealed class StatusWindow : Form
 
     private static Label NewLabel(float size, FontStyle style) => new()
     {
-        AutoSize = true, MaximumSize = new Size(600, 0), Margin = new Padding(3),
+        AutoSize = true, MaximumSize = new Size(580, 0), Margin = new Padding(3), UseMnemonic = false,
         Font = new Font(FontFamily.GenericSansSerif, size, style),
     };
 
