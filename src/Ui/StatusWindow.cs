@@ -58,8 +58,8 @@ public sealed class StatusWindow : Form
         }
         Controls.Add(layout);
 
-        _timer.Tick += (_, _) => ShowBoard(false);
-        Load += (_, _) => { ShowBoard(true); _timer.Start(); };
+        _timer.Tick += (_, _) => ShowBoard();
+        Load += (_, _) => { ShowBoard(); _timer.Start(); };
         FormClosed += (_, _) => _timer.Stop();
     }
 
@@ -89,11 +89,11 @@ public sealed class StatusWindow : Form
     };
 
     /// <summary>Puts the board on the window when it has changed since the last look.</summary>
-    private void ShowBoard(bool always)
+    private void ShowBoard()
     {
         lock (StatusBoard.Gate)
         {
-            if (!always && _version == StatusBoard.Version) return;
+            if (_version == StatusBoard.Version) return;
             _version = StatusBoard.Version;
             var main = StatusBoard.Main;
             _bar.BackColor = _mainTitle.ForeColor = Colour(main.Level);

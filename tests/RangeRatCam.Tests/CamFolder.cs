@@ -26,8 +26,8 @@ public sealed class CamFolder : IDisposable
     /// stand-in cameras are as many as given.</summary>
     public Process Start(string args, int cameras = 1, string? netns = null)
     {
-        var mono = $"mono \"{File("RangeRatCam.exe")}\" {args}";
-        var info = new ProcessStartInfo(netns == null ? "mono" : "ip", netns == null ? mono.Substring(5) : $"netns exec {netns} {mono}")
+        var command = $"\"{File("RangeRatCam.exe")}\" {args}";
+        var info = new ProcessStartInfo(netns == null ? "mono" : "ip", netns == null ? command : $"netns exec {netns} mono {command}")
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path,
         };
