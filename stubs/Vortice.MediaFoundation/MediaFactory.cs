@@ -87,6 +87,7 @@ public class IMFAttributes : IDisposable
 
 public sealed class IMFMediaType : IMFAttributes
 {
+	/// A new type: this one's values with other's laid over them.
 	internal IMFMediaType With(IMFAttributes other)
 	{
 		var copy = new IMFMediaType();
@@ -143,13 +144,13 @@ public sealed class IMFSourceReader(IMFMediaSource source) : IDisposable
 		var formats = source.Device.Formats;
 		if (mediaTypeIndex < 0 || mediaTypeIndex >= formats.Length)
 			throw new COMException("No more media types.", unchecked((int)0xC00D36B9));
-		return formats[mediaTypeIndex].With(new IMFAttributes());
+		return new IMFMediaType().With(formats[mediaTypeIndex]);
 	}
 
 	/// A native format is taken as it is; a partial type (RGB32 output) is laid over the current one.
 	public void SetCurrentMediaType(SourceReaderIndex streamIndex, IMFMediaType mediaType)
 	{
-		var type = _current == null ? mediaType.With(new IMFAttributes()) : _current.With(mediaType);
+		var type = (_current ?? new IMFMediaType()).With(mediaType);
 		var subtype = type.GetGUID(MediaFactory.Subtype);
 		if (subtype == MediaFactory.Rgb32)
 		{
@@ -162,7 +163,7 @@ public sealed class IMFSourceReader(IMFMediaSource source) : IDisposable
 	}
 
 	public IMFMediaType GetCurrentMediaType(SourceReaderIndex streamIndex) =>
-		(_current ?? throw new COMException("No media type is set.", unchecked((int)0xC00D36B4))).With(new IMFAttributes());
+		new IMFMediaType().With(_current ?? throw new COMException("No media type is set.", unchecked((int)0xC00D36B4)));
 
 	/// Waits for the next frame due at the format's rate. A frame that is already late is dropped,
 	/// as a camera drops what nobody reads in time.
