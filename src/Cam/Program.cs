@@ -445,11 +445,16 @@ namespace RangeRat.Cam
         {
             var path = Path.Combine(Folder, "settings.json");
             var s = new Settings();
-            // A missing file is created from the template and the defaults are used as they stand.
+            // A missing file is created from the template and the defaults are used as they stand,
+            // also when the folder can't be written.
             if (!File.Exists(path))
             {
-                File.WriteAllText(path, DefaultSettings);
-                Say("Wrote " + path + " (every camera, 1280x800 up to 120 fps).");
+                try
+                {
+                    File.WriteAllText(path, DefaultSettings);
+                    Say("Wrote " + path + " (every camera, 1280x800 up to 120 fps).");
+                }
+                catch (Exception e) { Say("settings.json couldn't be written (" + e.Message + "): using the defaults."); }
                 return s;
             }
             try

@@ -22,12 +22,15 @@ public sealed class CamFolder : IDisposable
 
     public string File(string name) => System.IO.Path.Combine(Path, name);
 
-    /// <summary>Starts the cam, in a network namespace when one is named; the test's own
-    /// stand-in cameras are as many as given.</summary>
-    public Process Start(string args, int cameras = 1, string? netns = null)
+    /// <summary>Starts the cam, in a network namespace when one is named, as another user (who
+    /// can't write the folder) when one is given; the test's own stand-in cameras are as many as
+    /// given.</summary>
+    public Process Start(string args, int cameras = 1, string? netns = null, int? user = null)
     {
-        var command = $"\"{File("RangeRatCam.exe")}\" {args}";
-        var info = new ProcessStartInfo(netns == null ? "mono" : "ip", netns == null ? command : $"netns exec {netns} mono {command}")
+        var command = $"mono \"{File("RangeRatCam.exe")}\" {args}";
+        if (user != null) command = $"setpriv --reuid={user} --regid={user} --clear-groups {command}";
+        if (netns != null) command = $"ip netns exec {netns} {command}";
+        var info = new ProcessStartInfo(command[..command.IndexOf(' ')], command[(command.IndexOf(' ') + 1)..])
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path,
         };
@@ -38,9 +41,9 @@ public sealed class CamFolder : IDisposable
     }
 
     /// <summary>Runs the cam to its end and gives its exit code and what it printed.</summary>
-    public (int Code, string Output) Run(string args, int cameras = 1)
+    public (int Code, string Output) Run(string args, int cameras = 1, int? user = null)
     {
-        var process = Start(args, cameras);
+        var process = Start(args, cameras, user: user);
         var output = process.StandardOutput.ReadToEndAsync();
         Assert.True(process.WaitForExit(60_000), "the cam did not finish");
         return (process.ExitCode, output.Result.Replace("\r", ""));

@@ -36,6 +36,15 @@ public class ProgramTests
         Assert.Contains("Wrote " + cam.File("settings.json"), output);
         Assert.Contains("\"cameras\": []", File.ReadAllText(cam.File("settings.json")));
 
+        // Where the template can't be written (here, as nobody), the defaults serve.
+        using (var locked = new CamFolder())
+        {
+            var (lockedCode, lockedOutput) = locked.Run("--list", user: 65534);
+            Assert.Equal(0, lockedCode);
+            Assert.Contains("settings.json couldn't be written", lockedOutput);
+            Assert.Contains("\nStand-in camera 1\n", lockedOutput);
+        }
+
         // Comments and trailing commas are allowed; the device matches part of the name, any case.
         File.WriteAllText(cam.File("settings.json"), """
             { // the uncompressed format, turned into JPEG by the cam
