@@ -266,6 +266,8 @@ namespace RangeRat.Cam
             {
                 Say($"Couldn't open port {settings.Port}: {e.Message} (is RangeRat Cam already running?)");
                 Ui.StatusBoard.SetMain(Ui.Level.Problem, "Already running?", $"Port {settings.Port} is in use: another copy of RangeRat Cam may be open. Close this one.");
+                // Released before Core shuts Media Foundation down, so the other copy can have them.
+                foreach (var c in cameras) c.Dispose();
                 Pause();
                 return 1;
             }
