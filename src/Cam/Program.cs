@@ -483,7 +483,8 @@ namespace RangeRat.Cam
                         s.Cameras.Add(cam);
                     }
             }
-            catch (Exception e) { Say("settings.json couldn't be read (" + e.Message + "): using the defaults."); }
+            // What was read before the fault is dropped, so the defaults are used as the message says.
+            catch (Exception e) { Say("settings.json couldn't be read (" + e.Message + "): using the defaults."); s = new Settings(); }
             return s;
         }
 
