@@ -247,7 +247,8 @@ public sealed class Server : IDisposable
             catch
             {
                 try { _client?.Close(); } catch { }
-                _client = null; _stream = null; Peer = null;
+                // ReadLoop no longer finds its client current and so won't stop the preview itself.
+                _client = null; _stream = null; Peer = null; PreviewAsked?.Invoke(0);
                 return false;
             }
         }
