@@ -27,10 +27,10 @@ public sealed class CamFolder : IDisposable
     /// given.</summary>
     public Process Start(string args, int cameras = 1, string? netns = null, int? user = null)
     {
-        var command = $"mono \"{File("RangeRatCam.exe")}\" {args}";
-        if (user != null) command = $"setpriv --reuid={user} --regid={user} --clear-groups {command}";
-        if (netns != null) command = $"ip netns exec {netns} {command}";
-        var info = new ProcessStartInfo(command[..command.IndexOf(' ')], command[(command.IndexOf(' ') + 1)..])
+        var (program, arguments) = ("mono", $"\"{File("RangeRatCam.exe")}\" {args}");
+        if (user != null) (program, arguments) = ("setpriv", $"--reuid={user} --regid={user} --clear-groups {program} {arguments}");
+        if (netns != null) (program, arguments) = ("ip", $"netns exec {netns} {program} {arguments}");
+        var info = new ProcessStartInfo(program, arguments)
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true, WorkingDirectory = Path,
         };
