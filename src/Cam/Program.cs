@@ -280,7 +280,7 @@ namespace RangeRat.Cam
                     double fps = previewFps;
                     if (fps <= 0 || !server.Connected) { Thread.Sleep(100); continue; }
                     for (int id = 0; id < cameras.Count; id++)
-                        if (cameras[id].Latest() is { } frame) server.Send((byte)Msg.Preview, frame.Jpeg, [(byte)id]);
+                        if (cameras[id].Latest() is { } frame) server.Send((byte)Msg.LiveFrame, frame.Jpeg, [(byte)id]);
                     Thread.Sleep((int)(1000 / fps));
                 }
             }) { IsBackground = true, Name = "preview" }.Start();

@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace RangeRat.Cam;
 
 /// The messages the cam itself sends, by their wire type.
-public enum Msg : byte { Clip = Server.ClipMessage, Preview = Server.LiveFrame }
+public enum Msg : byte { Clip = Server.ClipMessage, LiveFrame = Server.LiveFrame }
 
 /// The camera PC's end of the cable (doc/PROTOCOL.md): listen on the given port, lock to the
 /// latest paired connection, speak the protocol. Own vocabulary on purpose - not the game's.
