@@ -40,8 +40,8 @@ public static class Clip
 			json.WriteNumber("height", mode.Height);
 			json.WriteNumber("fps", Math.Round(fps, 2));
 			json.WriteNumber("impact", impact);
-			if (startTicks is { } g)
-				json.WriteNumber("swingStart", Math.Round((g - impactTicks) * 1000.0 / Stopwatch.Frequency, 1));
+			if (startTicks is { } start)
+				json.WriteNumber("swingStart", Math.Round((start - impactTicks) * 1000.0 / Stopwatch.Frequency, 1));
 			json.WriteStartArray("times");
 			foreach (var f in frames)
 				json.WriteNumberValue(Math.Round((f.Ticks - impactTicks) * 1000.0 / Stopwatch.Frequency, 2));
