@@ -377,7 +377,7 @@ internal static class Jpeg
 	public static byte[] Encode(Bitmap bitmap, int quality)
 	{
 		using var parameters = new EncoderParameters(1);
-		parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)quality);
+		parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
 		using var stream = new MemoryStream();
 		bitmap.Save(stream, Codec, parameters);
 		return stream.ToArray();
