@@ -176,7 +176,7 @@ public sealed class Server : IDisposable
         var len = BitConverter.ToInt32(head);
         // A length of 1 means an empty payload. Zero, negative or oversized lengths are rejected
         // before anything is allocated.
-        if (len is < 1 || len > max) throw new IOException("bad message");
+        if (len < 1 || len > max) throw new IOException("bad message");
         var buf = new byte[len];
         stream.ReadExactly(buf);
         return (buf[0], buf.AsSpan(1).ToArray());
