@@ -1,6 +1,6 @@
 namespace RangeRat.Tests;
 
-/// <summary>The console jobs, started as users start them.</summary>
+/// <summary>The console modes, started as users start them.</summary>
 public class ProgramTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using RangeRat.Cam;
 
 namespace RangeRat.Tests;
 
-/// <summary>The rules the jobs rest on: which format a camera records in, the .rrclip layout,
+/// <summary>The rules the program rests on: which format a camera records in, the .rrclip layout,
 /// and where impact is.</summary>
 public class RulesTests
 {
@@ -23,7 +23,7 @@ public class RulesTests
         List<Mode> all = [yuy5994, larger, smaller, mjpg60, yuy120];
 
         Assert.Equal(yuy120, Camera.Pick(all, 1280, 800, 120));
-        // 60 and 120 both count as 60.5 for a request of 60, and MJPEG breaks the tie.
+        // 60 and 120 both count as 60 for a request of 60, and MJPEG breaks the tie.
         Assert.Equal(mjpg60, Camera.Pick(all, 1280, 800, 60));
         // A size that fits wins over a nearer one that doesn't.
         Assert.Equal(smaller, Camera.Pick([larger, smaller], 1280, 800, 120));
